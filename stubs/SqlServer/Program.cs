@@ -78,15 +78,17 @@ namespace SqlServer
 
         static byte[] Receive(BinaryReader reader, out byte type)
         {
+            // A message is the bodies of its packets, up to the one whose status says end of message.
             MemoryStream message = new MemoryStream();
             byte[] header;
+            type = 0;
             do
             {
                 header = reader.ReadBytes(8);
-                type = header.Length == 8 ? header[0] : (byte)0;
-                byte[] body = reader.ReadBytes(header.Length == 8 ? (header[2] << 8 | header[3]) - 8 : 0);
-                if (body.Length == 0)
+                if (header.Length < 8)
                     return null;
+                type = header[0];
+                byte[] body = reader.ReadBytes((header[2] << 8 | header[3]) - 8);
                 message.Write(body, 0, body.Length);
             } while ((header[1] & 1) == 0);
             return message.ToArray();
