@@ -88,14 +88,14 @@ namespace CheckOlderVersion
                     // The type is set only after the open succeeds, so a failed try leaves the
                     // type to LoadConnString.
                     _type = ConnectionType.ctAccess;
+                    return;
                 }
                 catch
                 {
                     LoadConnString();
                 }
-                // Open makes a second connection for the chosen type and replaces the one opened
-                // in the first try; a throw here sends control to the outer catch, which nulls the
-                // connection.
+                // Reached only when the first try failed; a throw here sends control to the outer
+                // catch, which nulls the connection.
                 Open();
             } catch
             {

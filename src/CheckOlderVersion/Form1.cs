@@ -113,6 +113,10 @@ namespace CheckOlderVersion
             {
                 return 0;
             }
+            finally
+            {
+                m_DB.Close();
+            }
         }
     }
 }
