@@ -67,7 +67,7 @@ namespace CheckOlderVersion.Tests
             return server.StandardOutput.ReadLine().Substring("listening on ".Length).Replace(':', ',');
         }
 
-        [Theory] // job 1; an unknown CurrentServer keeps Access
+        [Theory] // an unknown CurrentServer keeps Access
         [InlineData("Access")]
         [InlineData("Oracle")]
         public void AccessDatabaseGivesItsVersion(string currentServer)
@@ -75,13 +75,13 @@ namespace CheckOlderVersion.Tests
             Assert.Equal(18, Run(Access(currentServer, Database("db.mdb", Version8))));
         }
 
-        [Fact] // job 4
+        [Fact]
         public void OldConfigIsOpenedAsTheConnectionString()
         {
             Assert.Equal(18, Run("<Config>Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + Database("db.mdb", Version8) + "</Config>"));
         }
 
-        [Theory] // job 5
+        [Theory]
         [InlineData("create table Tbl_Appointment(ColorLabel)", 2)]
         [InlineData("create table Tbl_Appointment(Color)", 1)]
         [InlineData("create table Tbl_Params(Name, Val); insert into Tbl_Params values ('Other', '8.0.0.0')", 3)]
@@ -91,14 +91,14 @@ namespace CheckOlderVersion.Tests
             Assert.Equal(code, Run(Access("Access", Database("db.mdb", sql))));
         }
 
-        [Fact] // job 6
+        [Fact]
         public void NothingToOpenGivesZero()
         {
             Assert.Equal(0, Run(null));
             Assert.Equal(0, Run(Access("Access", Path.Combine(_folder, "missing.mdb"))));
         }
 
-        [Fact] // job 2
+        [Fact]
         public void SqlServerDatabaseGivesItsVersion()
         {
             Process server;
@@ -113,7 +113,7 @@ namespace CheckOlderVersion.Tests
             }
         }
 
-        [Theory] // the strings LoadConnString builds for SQL Server; job 3 and any other value make no connection
+        [Theory] // the strings LoadConnString builds for SQL Server; Windows sign-in and any other value make no connection here
         [InlineData("SQLServer", "workstation id={0};password=pw;packet size=4096;user id=sa;data source={0};persist security info=False;initial catalog=cal")]
         [InlineData("Windows", "workstation id={0};packet size=4096;integrated security=SSPI;data source={0};persist security info=False;initial catalog=cal")]
         [InlineData("Kerberos", "")]

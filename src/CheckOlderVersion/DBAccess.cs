@@ -48,7 +48,7 @@ namespace CheckOlderVersion
             if (!System.IO.File.Exists(configFilePath))
             {
                 //    File in CommonApplicationdata is missing!
-                configFilePath = System.IO.Path.Combine(Environment.SystemDirectory.ToString(), @"configserver.xml");
+                configFilePath = System.IO.Path.Combine(Environment.SystemDirectory, @"configserver.xml");
             }
             return configFilePath;
         }
