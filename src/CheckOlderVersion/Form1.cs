@@ -13,8 +13,8 @@ namespace CheckOlderVersion
         [STAThread]
         static int Main()
         {
-            DBAccess m_DB = new DBAccess();
-            if (m_DB.Connection == null)
+            DBAccess db = new DBAccess();
+            if (db.Connection == null)
             {
                 return 0;
             }
@@ -23,9 +23,9 @@ namespace CheckOlderVersion
                 IDataReader reader = null;
                 try
                 {
-                    IDbCommand m_cmd = m_DB.Connection.CreateCommand();
-                    m_cmd.CommandText = "SELECT Name, Val from Tbl_Params";
-                    reader = m_cmd.ExecuteReader();
+                    IDbCommand cmd = db.Connection.CreateCommand();
+                    cmd.CommandText = "SELECT Name, Val from Tbl_Params";
+                    reader = cmd.ExecuteReader();
                     while (reader.Read())
                     {
                         // The first DBVersion row decides the result; later rows are never read.
@@ -91,10 +91,10 @@ namespace CheckOlderVersion
                 // Reached only when the parameter query threw, so the table is taken as missing.
                 try
                 {
-                    IDbCommand m_cmd = m_DB.Connection.CreateCommand();
-                    m_cmd.CommandText = "SELECT ColorLabel from Tbl_Appointment";
+                    IDbCommand cmd = db.Connection.CreateCommand();
+                    cmd.CommandText = "SELECT ColorLabel from Tbl_Appointment";
                     // Success only shows that the column exists; no rows are read.
-                    m_cmd.ExecuteNonQuery();
+                    cmd.ExecuteNonQuery();
                     return 2;
                 }
                 catch 
@@ -105,7 +105,7 @@ namespace CheckOlderVersion
                 {
                     // Runs after the return value is fixed, so the connection is released on both
                     // code 2 and code 1.
-                    m_DB.Close();
+                    db.Close();
                 }
 
             }
@@ -115,7 +115,7 @@ namespace CheckOlderVersion
             }
             finally
             {
-                m_DB.Close();
+                db.Close();
             }
         }
     }
